@@ -1,0 +1,78 @@
+using HarmonyLib;
+using System.Collections.Generic;
+using Verse;
+
+namespace RimCrowCompanion {
+    /// <summary>
+    /// Collects the source file, parent templates and patches behind one failing def so the log
+    /// entry can name the mods and files involved.
+    /// </summary>
+    public class DefConfigLogEnrichmentData : ILogEnrichmentData {
+        private readonly string defName;
+        private readonly LoadableXmlAsset sourceAsset;
+        private readonly List<(string defName, LoadableXmlAsset asset, int finalElementCount)> parentChain;
+        private readonly List<(string targetDefName, PatchInfo patch)> patches;
+
+        public DefConfigLogEnrichmentData(string defName, LoadableXmlAsset sourceAsset, List<(string defName, LoadableXmlAsset asset, int finalElementCount)> parentChain, List<(string targetDefName, PatchInfo patch)> patches) {
+            this.defName = defName;
+            this.sourceAsset = sourceAsset;
+            this.parentChain = parentChain;
+            this.patches = patches;
+        }
+
+        public string InferredType => "DefConfigError";
+
+        /// <summary>
+        /// Mod ids may repeat when one mod supplies several parents or patches; no deduplication
+        /// happens here.
+        /// </summary>
+        public IEnumerable<string> GetInvolvedModIds() {
+            // Track who provided the source XML
+            string sourceModId = RimCrowConstants.TryGetModId(sourceAsset?.mod);
+            if (!string.IsNullOrEmpty(sourceModId))
+                yield return sourceModId;
+
+            // Track who provided the parents
+            foreach (var frame in parentChain) {
+                var asset = frame.asset;
+                string modId = RimCrowConstants.TryGetModId(asset?.mod);
+                if (!string.IsNullOrEmpty(modId))
+                    yield return modId;
+            }
+
+            // Track who provided the patches
+            foreach (var p in patches) {
+                var patch = p.patch;
+                // Unlike the assets, patch is not null-checked, so every patch entry must carry a
+                // PatchInfo.
+                string modId = RimCrowConstants.TryGetModId(patch.Mod);
+                if (!string.IsNullOrEmpty(modId))
+                    yield return modId;
+            }
+        }
+
+        public IEnumerable<string> GetRelatedFiles() {
+            if (!string.IsNullOrEmpty(sourceAsset?.FullFilePath))
+                yield return sourceAsset.FullFilePath;
+
+            foreach (var frame in parentChain) {
+                var asset = frame.asset;
+                if (!string.IsNullOrEmpty(asset?.FullFilePath))
+                    yield return asset.FullFilePath;
+            }
+
+            foreach (var p in patches) {
+                string targetDefName = p.targetDefName;
+                var patch = p.patch;
+                // Patches have no file path here, so each gets a synthetic key, e.g.
+                // "patch:Steel:PatchOperation" when the operation type is null.
+                string patchType = patch.OperationType ?? "PatchOperation";
+                yield return $"patch:{targetDefName}:{patchType}";
+            }
+
+            // Fallback if there is neither a source asset nor any patch
+            if (patches.Count == 0 && sourceAsset == null)
+                yield return $"def:{defName}";
+        }
+    }
+}
