@@ -12,8 +12,6 @@ namespace UnityEngine
     {
         Error,
         Assert,
-        Warning,
-        Log,
         Exception
     }
 
