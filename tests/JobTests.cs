@@ -16,7 +16,7 @@ namespace RimCrowCompanion.Tests
         private const string AssemblyScanLabel = "启用高成本 Assembly 扫描";
 
         [Fact]
-        public void StartUpKeepsThePreviousLogAndRaisesUnityStackTraces()
+        public void StartUpKeepsThePreviousLogAndUnityStackTraces()
         {
             Game game = new Game();
             game.Run("UNITY: engine broke");
@@ -30,10 +30,10 @@ namespace RimCrowCompanion.Tests
             Assert.Contains("Hook 注入成功", only.Message);
 
             Game withVisualExceptions = new Game();
-            withVisualExceptions.Run("UNITY: engine broke", withVisualExceptions.Mod("Visual Exceptions", "brrainz.visualexceptions"));
+            withVisualExceptions.Run("ERROR: logged once", withVisualExceptions.Mod("Visual Exceptions", "brrainz.visualexceptions"));
             List<LogLine> lines = withVisualExceptions.Log();
-            Assert.Contains(lines, l => l.Message.Contains("检测到其他诊断模组"));
-            Assert.DoesNotContain("UnityEngine.Debug:LogError", lines.Single(l => l.Message == "engine broke").Details);
+            Assert.Contains(lines, l => l.Level == "INFO" && l.Message.Contains("检测到其他诊断模组"));
+            Assert.Single(lines, l => l.Message.Contains("logged once"));
         }
 
         [Fact]

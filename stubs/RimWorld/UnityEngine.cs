@@ -57,11 +57,14 @@ namespace UnityEngine
         public static string persistentDataPath =>
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", "Ludeon Studios", "RimWorld by Ludeon Studios");
 
+        /// <summary>
+        /// A LogType that nothing has set starts at ScriptOnly, as in Unity (its player settings' default).
+        /// </summary>
         public static StackTraceLogType GetStackTraceLogType(LogType logType)
         {
             lock (stackTraceLogTypes)
             {
-                return stackTraceLogTypes.TryGetValue(logType, out StackTraceLogType stackTraceType) ? stackTraceType : StackTraceLogType.None;
+                return stackTraceLogTypes.TryGetValue(logType, out StackTraceLogType stackTraceType) ? stackTraceType : StackTraceLogType.ScriptOnly;
             }
         }
 
