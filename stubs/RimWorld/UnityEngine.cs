@@ -17,7 +17,6 @@ namespace UnityEngine
 
     public enum StackTraceLogType
     {
-        None,
         ScriptOnly,
         Full
     }
@@ -86,15 +85,13 @@ namespace UnityEngine
     {
         /// <summary>
         /// Prints the message and hands it to the log callback with the calling stack in Unity's
-        /// text form ("Type:Method (args)"), or with none when the stack-trace type of errors is None.
+        /// text form ("Type:Method (args)").
         /// </summary>
         public static void LogError(object message)
         {
             string condition = message?.ToString() ?? "Null";
             Console.WriteLine(condition);
-            string stackTrace = Application.GetStackTraceLogType(LogType.Error) == StackTraceLogType.None
-                ? ""
-                : string.Join("\n", new StackTrace().GetFrames().Select(frame => FormatFrame(frame.GetMethod()))) + "\n";
+            string stackTrace = string.Join("\n", new StackTrace().GetFrames().Select(frame => FormatFrame(frame.GetMethod()))) + "\n";
             Application.CallLogCallback(condition, stackTrace, LogType.Error);
         }
 
