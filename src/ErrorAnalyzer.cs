@@ -438,7 +438,13 @@ namespace RimCrowCompanion
                 Type type = ResolveType(typeName);
                 if (type != null)
                 {
-                    resolvedMethod = AccessTools.DeclaredMethod(type, methodName);
+                    try
+                    {
+                        resolvedMethod = AccessTools.DeclaredMethod(type, methodName);
+                    }
+                    catch (System.Reflection.AmbiguousMatchException)
+                    {
+                    }
                     if (resolvedMethod == null)
                     {
                         resolvedMethod = AccessTools.GetDeclaredMethods(type)

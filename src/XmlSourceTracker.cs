@@ -19,9 +19,8 @@ namespace RimCrowCompanion
 
         public static void Push(LoadableXmlAsset asset, XmlNode defRoot)
         {
-            // Pushes nothing when either argument is null, which keeps both stacks at the same
-            // depth.
-            if (asset == null || defRoot == null) return;
+            // Pushes even a null asset or node, so the matching Pop never removes the enclosing
+            // entry and both stacks stay at the same depth.
             if (assetStack == null) assetStack = new Stack<LoadableXmlAsset>();
             if (defRootStack == null) defRootStack = new Stack<XmlNode>();
 

@@ -77,7 +77,8 @@ namespace RimCrowCompanion.Tests
                 "ERROR: Exception ticking: boom\n  at FrameCode.Worker.Tick ()\n" +
                 "ERROR: Exception in a patched method\n  at Verse.DirectXmlLoader.DefFromNode (System.Xml.XmlNode node, Verse.LoadableXmlAsset loadingAsset)\n" +
                 "ERROR: Mod [Test.FrameMod] failed, not [nobody.anywhere]\n" +
-                "ERROR: Exception in infrastructure\n  at HugsCode.Lib.Run ()\n  at HarmonyCode.Lib.Run ()",
+                "ERROR: Exception in infrastructure\n  at HugsCode.Lib.Run ()\n  at HarmonyCode.Lib.Run ()\n" +
+                "ERROR: Exception in an overloaded method\n  at System.String.Concat ()\n  at FrameCode.Worker.Tick ()",
                 frameMod, hugsLib, harmony);
 
             Dictionary<string, List<string>> modsByMessage = game.Log().ToDictionary(l => l.Message, l => l.Mods);
@@ -85,6 +86,7 @@ namespace RimCrowCompanion.Tests
             Assert.Equal(new[] { "rimcrow.companion" }, modsByMessage["[RimCrow Companion] Exception in a patched method"]);
             Assert.Equal(new[] { "test.framemod" }, modsByMessage["[Frame Mod] Mod [Test.FrameMod] failed, not [nobody.anywhere]"]);
             Assert.Equal(new[] { "unlimitedhugs.hugslib" }, modsByMessage["[HugsLib] Exception in infrastructure"]);
+            Assert.Equal(new[] { "test.framemod" }, modsByMessage["[Frame Mod] Exception in an overloaded method"]);
         }
 
         [Fact]

@@ -71,5 +71,21 @@ namespace RimCrowCompanion.Tests
 
             Assert.Equal(new[] { first.FullFilePath, second.FullFilePath }, data.GetRelatedFiles());
         }
+
+        [Fact]
+        public void ALoadWithoutAnAssetKeepsTheEnclosingSourceAfterItsPop()
+        {
+            LoadableXmlAsset asset = new LoadableXmlAsset("Outer.xml", "/mods/A/Defs", "<Defs />");
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<ThingDef><defName>RuleOuter</defName></ThingDef>");
+
+            RimCrowCompanionMod.Prefix_DefFromNode(doc.DocumentElement, asset);
+            RimCrowCompanionMod.Prefix_DefFromNode(doc.DocumentElement, null);
+            RimCrowCompanionMod.Finalizer_DefFromNode(null);
+
+            Assert.Same(asset, XmlSourceTracker.Peek());
+            Assert.Same(doc.DocumentElement, XmlSourceTracker.CurrentDefRoot);
+            RimCrowCompanionMod.Finalizer_DefFromNode(null);
+        }
     }
 }
