@@ -46,12 +46,12 @@ namespace RimCrowCompanion
         /// looked up again; access is guarded by locking the dictionary itself.
         /// </summary>
         private static readonly Dictionary<string, Type> ResolvedTypeCache = new Dictionary<string, Type>(StringComparer.Ordinal);
-        private static readonly Dictionary<string, System.Reflection.MethodBase> ResolvedMethodCache = new Dictionary<string, System.Reflection.MethodBase>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, MethodBase> ResolvedMethodCache = new Dictionary<string, MethodBase>(StringComparer.Ordinal);
         /// <summary>
         /// Patch owners are cached per method for the whole session, so patches applied after the
         /// first lookup of a method are not seen.
         /// </summary>
-        private static readonly ConcurrentDictionary<System.Reflection.MethodBase, string[]> PatchOwnerCache = new ConcurrentDictionary<System.Reflection.MethodBase, string[]>();
+        private static readonly ConcurrentDictionary<MethodBase, string[]> PatchOwnerCache = new ConcurrentDictionary<MethodBase, string[]>();
         /// <summary>
         /// An empty string is stored for assemblies with no owning mod so the lookup is not
         /// repeated; callers turn it back into null.
@@ -421,7 +421,7 @@ namespace RimCrowCompanion
             }
         }
 
-        private static System.Reflection.MethodBase ResolveMethod(string typeName, string methodName)
+        private static MethodBase ResolveMethod(string typeName, string methodName)
         {
             if (string.IsNullOrEmpty(typeName) || string.IsNullOrEmpty(methodName))
                 return null;
@@ -431,10 +431,10 @@ namespace RimCrowCompanion
             string cacheKey = $"{typeName}|{methodName}";
             lock (ResolvedMethodCache)
             {
-                if (ResolvedMethodCache.TryGetValue(cacheKey, out System.Reflection.MethodBase cachedMethod))
+                if (ResolvedMethodCache.TryGetValue(cacheKey, out MethodBase cachedMethod))
                     return cachedMethod;
 
-                System.Reflection.MethodBase resolvedMethod = null;
+                MethodBase resolvedMethod = null;
                 Type type = ResolveType(typeName);
                 if (type != null)
                 {
@@ -442,7 +442,7 @@ namespace RimCrowCompanion
                     {
                         resolvedMethod = AccessTools.DeclaredMethod(type, methodName);
                     }
-                    catch (System.Reflection.AmbiguousMatchException)
+                    catch (AmbiguousMatchException)
                     {
                     }
                     if (resolvedMethod == null)
