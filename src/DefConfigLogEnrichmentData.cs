@@ -10,10 +10,10 @@ namespace RimCrowCompanion {
     public class DefConfigLogEnrichmentData : ILogEnrichmentData {
         private readonly string defName;
         private readonly LoadableXmlAsset sourceAsset;
-        private readonly List<(string defName, LoadableXmlAsset asset, int finalElementCount)> parentChain;
+        private readonly List<(string defName, LoadableXmlAsset asset, int level)> parentChain;
         private readonly List<(string targetDefName, PatchInfo patch)> patches;
 
-        public DefConfigLogEnrichmentData(string defName, LoadableXmlAsset sourceAsset, List<(string defName, LoadableXmlAsset asset, int finalElementCount)> parentChain, List<(string targetDefName, PatchInfo patch)> patches) {
+        public DefConfigLogEnrichmentData(string defName, LoadableXmlAsset sourceAsset, List<(string defName, LoadableXmlAsset asset, int level)> parentChain, List<(string targetDefName, PatchInfo patch)> patches) {
             this.defName = defName;
             this.sourceAsset = sourceAsset;
             this.parentChain = parentChain;
@@ -33,19 +33,17 @@ namespace RimCrowCompanion {
                 yield return sourceModId;
 
             // Track who provided the parents
-            foreach (var frame in parentChain) {
-                var asset = frame.asset;
-                string modId = RimCrowConstants.TryGetModId(asset?.mod);
+            foreach (var parent in parentChain) {
+                string modId = RimCrowConstants.TryGetModId(parent.asset?.mod);
                 if (!string.IsNullOrEmpty(modId))
                     yield return modId;
             }
 
             // Track who provided the patches
             foreach (var p in patches) {
-                var patch = p.patch;
                 // Unlike the assets, patch is not null-checked, so every patch entry must carry a
                 // PatchInfo.
-                string modId = RimCrowConstants.TryGetModId(patch.Mod);
+                string modId = RimCrowConstants.TryGetModId(p.patch.Mod);
                 if (!string.IsNullOrEmpty(modId))
                     yield return modId;
             }
@@ -55,19 +53,16 @@ namespace RimCrowCompanion {
             if (!string.IsNullOrEmpty(sourceAsset?.FullFilePath))
                 yield return sourceAsset.FullFilePath;
 
-            foreach (var frame in parentChain) {
-                var asset = frame.asset;
-                if (!string.IsNullOrEmpty(asset?.FullFilePath))
-                    yield return asset.FullFilePath;
+            foreach (var parent in parentChain) {
+                if (!string.IsNullOrEmpty(parent.asset?.FullFilePath))
+                    yield return parent.asset.FullFilePath;
             }
 
             foreach (var p in patches) {
-                string targetDefName = p.targetDefName;
-                var patch = p.patch;
                 // Patches have no file path here, so each gets a synthetic key, e.g.
                 // "patch:Steel:PatchOperation" when the operation type is null.
-                string patchType = patch.OperationType ?? "PatchOperation";
-                yield return $"patch:{targetDefName}:{patchType}";
+                string patchType = p.patch.OperationType ?? "PatchOperation";
+                yield return $"patch:{p.targetDefName}:{patchType}";
             }
 
             // Fallback if there is neither a source asset nor any patch
