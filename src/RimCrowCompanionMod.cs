@@ -705,8 +705,7 @@ namespace RimCrowCompanion
 
             if (packageCandidates != null)
             {
-                var idMatches = PackageIdRegex.Matches(contentToScan);
-                foreach (Match idMatch in idMatches)
+                foreach (Match idMatch in PackageIdRegex.Matches(contentToScan))
                 {
                     // Ids are lowercased, then compared ordinally with running mods' ids.
                     // Bracketed text that names no running mod is ignored.
@@ -763,8 +762,7 @@ namespace RimCrowCompanion
                     })
                     .OrderBy(name => name, StringComparer.OrdinalIgnoreCase);
 
-                var namesToInject = string.Join(", ", relatedModNames);
-                var modTag = "[" + namesToInject + "]";
+                var modTag = "[" + string.Join(", ", relatedModNames) + "]";
 
                 // If the text already starts with the same tag, it is not prefixed a second time.
                 if (!text.StartsWith(modTag))

@@ -20,7 +20,6 @@ namespace RimCrowCompanion
             var currentAsset = XmlSourceTracker.Peek();
             if (currentAsset == null) return null;
 
-            var mod = currentAsset.mod;
             string relativePath = currentAsset.FullFilePath ?? currentAsset.name ?? "";
             // The path is made relative to the mod root so reports do not include local directory
             // layouts; the comparison is case-sensitive and ordinal-culture as the call defaults.
@@ -29,7 +28,7 @@ namespace RimCrowCompanion
                 
             string rootNode = XmlSourceTracker.CurrentDefRoot?.Name ?? "";
             
-            return new XmlLogEnrichmentData(mod, relativePath, rootNode);
+            return new XmlLogEnrichmentData(currentAsset.mod, relativePath, rootNode);
         }
     }
 
